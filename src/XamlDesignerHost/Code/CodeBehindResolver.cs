@@ -33,6 +33,11 @@ namespace Microsoft.VisualStudio.DesignTools.XamlDesignerHost.Code
     {
         public abstract CodeBehindInfo GetCodeBehindInfo(IHostSourceItem documentItem);
 
+        public static CodeBehindResolver CreateDefault(IEnumerable<string> preferredFileExtensions)
+        {
+            return new DefaultCodeBehindResolver(preferredFileExtensions);
+        }
+
         /// <summary>
         /// Lists directories from the start upward and stops after the root, e.g. C:\p\Views\Sub
         /// with root C:\p gives C:\p\Views\Sub, C:\p\Views, C:\p; if the root is never reached, the
