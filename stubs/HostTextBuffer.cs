@@ -134,7 +134,7 @@ namespace Stubs
             foreach (var change in changes)
             {
                 int start = this.Map(change.Offset, before.Version, this.Version, true);
-                int length = this.Map(change.Offset + change.Length, before.Version, this.Version, false) - start;
+                int length = Math.Max(0, this.Map(change.Offset + change.Length, before.Version, this.Version, false) - start);
                 this.Text = this.Text.Remove(start, length).Insert(start, change.Text);
                 this.history.Add((start, length, change.Text.Length));
                 this.Version++;
