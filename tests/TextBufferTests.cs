@@ -159,13 +159,18 @@ public class TextBufferTests
 
         using (buffer.SuspendChanges(true))
             buffer.SetText(0, 0, "x");
-        buffer.PushNewStrategy(TextBufferStrategy.BatchText);
-        buffer.SetText(0, 0, "y");
-        Assert.Equal(1, events);
-        buffer.PopCurrentStrategy();
+        foreach (var strategy in new[] { TextBufferStrategy.Suspended, TextBufferStrategy.BatchText })
+        {
+            int before = events;
+            buffer.PushNewStrategy(strategy);
+            buffer.SetText(0, 0, "y");
+            Assert.Equal(before, events);
+            buffer.PopCurrentStrategy();
+            Assert.Equal(before + 1, events);
+        }
         buffer.PushNewStrategy((TextBufferStrategy)99);
         buffer.SetText(0, 0, "z");
-        Assert.Equal(3, events);
+        Assert.Equal(4, events);
 
         var bare = new TextBuffer(DispatchProxy.Create<IHostTextBuffer, BareHost>());
         bare.PushNewStrategy(TextBufferStrategy.Suspended);
