@@ -1,10 +1,11 @@
+using System;
 using System.IO;
 using Microsoft.VisualStudio.DesignTools.DesignerContract;
 using Microsoft.VisualStudio.DesignTools.XamlDesignerHost.Code;
 using Stubs;
 using Xunit;
 
-public class CodeBehindResolverTests
+public class CodeBehindResolverTests : IDisposable
 {
     readonly string root = Directory.CreateTempSubdirectory().FullName;
     readonly HostProject project;
@@ -14,6 +15,8 @@ public class CodeBehindResolverTests
         Directory.CreateDirectory(Path.Combine(this.root, "Views", "Sub"));
         this.project = new HostProject(Path.Combine(this.root, "Views"), ".cs");
     }
+
+    public void Dispose() => Directory.Delete(this.root, true);
 
     IHostSourceItem Add(string path, IHostSourceItem parent = null) =>
         this.project.AddItem(Path.Combine(this.root, path), parent);
