@@ -187,10 +187,19 @@ public class TextBufferTests
         Assert.NotNull(shared.CurrentSnapshot);
         Assert.Null(new TextBuffer(DispatchProxy.Create<IHostTextBuffer, BareHost>()).CurrentSnapshot);
 
+        int events = 0;
+        EventHandler<TextChangedEventArgs> onText = (sender, e) => events++;
+        EventHandler<DirtyStateChangedEventArgs> onDirty = (sender, e) => events++;
+        shared.TextChanged += onText;
+        shared.DirtyStateChanged += onDirty;
+
         shared.Dispose();
         Assert.Equal(0, shared.Length);
         Assert.Null(shared.EditorOptions);
         host.SetText(0, 0, "x");
+        shared.TextChanged -= onText;
+        shared.DirtyStateChanged -= onDirty;
+        Assert.Equal(0, events);
         new TextBuffer(host).Dispose();
         Assert.Throws<InvalidOperationException>(() => host.SetText(0, 0, "y"));
     }

@@ -53,11 +53,16 @@ namespace Microsoft.VisualStudio.DesignTools.Xaml.LanguageService
         }
 
         /// <summary>
-        /// Afterwards Length reports 0 and EditorOptions null, while the other members still use
-        /// the host buffer field directly.
+        /// Detaches the host handlers that markup subscribers hold. Afterwards Length reports 0,
+        /// EditorOptions null and removing a subscriber does nothing more, while the other members
+        /// still use the host buffer field directly.
         /// </summary>
         public void Dispose()
         {
+            if (this.textChanged != null)
+                this.hostTextBuffer?.TextChanged -= this.HostTextBuffer_TextChanged;
+            if (this.dirtyStateChanged != null)
+                this.hostTextBuffer?.DirtyStateChanged -= this.HostTextBuffer_DirtyStateChanged;
             if (this.isHostTextBufferOwner)
                 this.hostTextBuffer?.Dispose();
             this.hostTextBuffer = null;
@@ -105,7 +110,7 @@ namespace Microsoft.VisualStudio.DesignTools.Xaml.LanguageService
                 // Detaches from the host only once the last subscriber has been removed, which
                 // keeps the attach and detach counts paired.
                 if (this.textChanged == null)
-                    this.hostTextBuffer.TextChanged -= this.HostTextBuffer_TextChanged;
+                    this.hostTextBuffer?.TextChanged -= this.HostTextBuffer_TextChanged;
             }
         }
 
@@ -121,7 +126,7 @@ namespace Microsoft.VisualStudio.DesignTools.Xaml.LanguageService
             {
                 this.dirtyStateChanged -= value;
                 if (this.dirtyStateChanged == null)
-                    this.hostTextBuffer.DirtyStateChanged -= this.HostTextBuffer_DirtyStateChanged;
+                    this.hostTextBuffer?.DirtyStateChanged -= this.HostTextBuffer_DirtyStateChanged;
             }
         }
 
