@@ -554,13 +554,13 @@ namespace Microsoft.VisualStudio.DesignTools.Xaml.LanguageService
 
             public ITextRange FreezeRange(ITextRange textRange)
             {
-                ITextRange range = textRange as TextRange;
+                TextRange range = textRange as TextRange;
                 // A range from another implementation is rebuilt from its Offset and Length on
                 // this snapshot, so any ITextRange is accepted here.
                 if (range == null)
                     range = new TextRange(this.hostTextBuffer.CreateRange(textRange.Offset, textRange.Length));
 
-                var hostRange = this.hostTextBuffer.FreezeRange(((TextRange)range).HostRange);
+                var hostRange = this.hostTextBuffer.FreezeRange(range.HostRange);
                 return new TextRange(hostRange);
             }
 
