@@ -192,10 +192,10 @@ namespace Microsoft.VisualStudio.DesignTools.Xaml.LanguageService
 
         public IReadableSelectableTextBuffer Freeze()
         {
-            var hostTextBuffer = this.hostTextBuffer.Freeze();
+            var frozenHostTextBuffer = this.hostTextBuffer.Freeze();
             // The frozen buffer wraps the host's read-only copy, so later edits to this buffer do
             // not change what it returns.
-            return new FrozenTextBuffer(hostTextBuffer);
+            return new FrozenTextBuffer(frozenHostTextBuffer);
         }
 
         public int GetLineStartFromPosition(int offset)
